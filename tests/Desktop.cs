@@ -39,8 +39,9 @@ static class Desktop
 
     public static void WaitFor(Func<bool> done)
     {
-        for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
-        Assert.True(done());
+        bool ok = false;
+        for (int i = 0; i < 100 && !(ok = done()); i++) Thread.Sleep(100);
+        Assert.True(ok);
     }
 
     /// <summary>Waits for a window titled exactly so, other than the one answered before, gives it focus and
