@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
@@ -62,6 +63,26 @@ public class UninstallTests
         Assert.True(File.Exists(Path.Combine(dir, "Uninstall.exe")));
         Assert.True(File.Exists(Shortcut));
         Assert.NotNull(Registry.CurrentUser.OpenSubKey(Desktop.Key));
+        Registry.CurrentUser.DeleteSubKeyTree(Desktop.Key, false);
+        File.Delete(Shortcut);
+    }
+
+    [Fact]
+    public void AFileThatCantBeRemovedEndsInAMessageWithExitCodeOneAndKeepsUninstall()
+    {
+        string dir = Installed(out Process uninstall), locked = Path.Combine(dir, "data", "placeholder.txt");
+        // Root may delete anything, so the file is made immutable.
+        Desktop.Printed("chattr", "+i \"" + locked + "\"");
+        try
+        {
+            Desktop.Answer(Asks, Desktop.Answer(Asks, null, "Return"), "Return");
+            Desktop.Answer(Tells, null, "Return");
+            Assert.Equal(1, Desktop.Ended(uninstall));
+        }
+        finally { Desktop.Printed("chattr", "-i \"" + locked + "\""); }
+        // Longer than cmd.exe would wait before deleting it.
+        Thread.Sleep(3000);
+        Assert.True(File.Exists(Path.Combine(dir, "Uninstall.exe")));
         Registry.CurrentUser.DeleteSubKeyTree(Desktop.Key, false);
         File.Delete(Shortcut);
     }
