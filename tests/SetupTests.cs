@@ -65,6 +65,9 @@ public class SetupTests
             Label status = w.Controls.OfType<Label>().Single(l => l.Text.StartsWith("Ready"));
             Button go = (Button)w.AcceptButton;
             go.PerformClick();
+            // The close box, as Close(), is refused while the install runs.
+            w.Close();
+            Assert.False(w.IsDisposed);
             Desktop.WaitFor(() => { Application.DoEvents(); return status.Text != "Installing..."; });
             // Mono has no Windows Script Host, so the Start-menu shortcut fails once the game is unpacked.
             Assert.StartsWith("Something went wrong: ", status.Text);

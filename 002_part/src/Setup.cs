@@ -181,6 +181,8 @@ class Window : Form
         Controls.Add(go);
         Style(close, "Cancel", Color.FromArgb(60, 50, 40)); close.SetBounds(490, 362, 100, 42);
         close.Click += delegate { Close(); };
+        // The title bar's close box is refused too while Close is disabled, so an install runs to its end.
+        FormClosing += delegate (object sender, FormClosingEventArgs e) { if (!close.Enabled) e.Cancel = true; };
         Controls.Add(close);
         AcceptButton = go;
     }
@@ -213,7 +215,7 @@ class Window : Form
             MessageBox.Show(this, "Setup can't write to that folder. Pick another one (for example in Documents).", Setup.Name);
             return;
         }
-        if (Process.GetProcessesByName("DinoRacingXtreme").Length > 0)
+        if (Process.GetProcessesByName(Setup.Name).Length > 0)
         {
             MessageBox.Show(this, "The game is running. Close it first, then press Install again.", Setup.Name);
             return;
