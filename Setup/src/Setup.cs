@@ -232,7 +232,7 @@ class Window : Form
             {
                 // Marshalled to the UI thread and scaled to bar.Maximum of 1000. For example, 0.42
                 // becomes 420.
-                Setup.Unpack(dir, delegate (double p) { BeginInvoke((Action)delegate { bar.Value = (int)(p * 1000); }); });
+                Setup.Unpack(dir, delegate (double p) { BeginInvoke((Action)delegate { bar.Value = (int)(p * bar.Maximum); }); });
                 string exe = Path.Combine(dir, Setup.Name + ".exe");
                 Setup.Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), Setup.Name + ".lnk"), exe, dir);
                 if (shortcut) Setup.Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Setup.Name + ".lnk"), exe, dir);
@@ -255,7 +255,7 @@ class Window : Form
             return;
         }
         installed = dir;
-        bar.Value = 1000;
+        bar.Value = bar.Maximum;
         // Name ends in "Demo", so the demo message is the one shown.
         status.Text = "Installed! It's in your Start menu" + (desktop.Checked ? " and on your Desktop." : ".") + (Setup.Name.EndsWith("Demo") ? " Have fun!" : " The first time it starts, it asks for your purchase code.");
         go.Text = "PLAY NOW"; go.Enabled = true;
